@@ -75,6 +75,7 @@ namespace _2006_ToFLiDAR
         private int[,] undistImgBuff = new int[RenvitraValue.ImageHeight, RenvitraValue.ImageWidth];
         private double[,] undistBuff = new double[RenvitraValue.ImageHeight * RenvitraValue.ImageWidth, 2];
         private Distortion pDistortion = new Distortion();
+        private Fendefen.RenvitraParser pParser = new Fendefen.RenvitraParser();
 
         private ObservableCollection<System.Windows.Controls.TextBlock> DistanceInfo =
             new ObservableCollection<System.Windows.Controls.TextBlock>();
@@ -1574,7 +1575,7 @@ namespace _2006_ToFLiDAR
                 switch (EditableBuff)
                 {
                     case 0: // Buffer 00 --> Editable
-                        dataPos = RenvitraParser(DATA_INFO.managedArray02, ByteBuffer[i]);
+                        dataPos = pParser.Parser(ByteBuffer[i], ref DATA_INFO.managedArray02);
 
                         if (dataPos == 1 && !buffInUse_00)
                         {
@@ -1611,7 +1612,7 @@ namespace _2006_ToFLiDAR
                         break;
 
                     case 1: // Buffer 01 --> Editable
-                        dataPos = RenvitraParser(DATA_INFO.managedArray01, ByteBuffer[i]);
+                        dataPos = pParser.Parser(ByteBuffer[i], ref DATA_INFO.managedArray01);
 
                         if (dataPos == 1 && !buffInUse_01)
                         {

@@ -40,8 +40,9 @@ namespace Fendefen
 
         /// <summary>
         /// Returns 1 only on the checksum byte of a frame that matched, and 0 for every other byte.
-        /// Every byte, header and checksum included, is written at cnt. After a match the reset
-        /// sets cnt to 0, so the next byte overwrites the start of the stored frame.
+        /// Every byte, header and checksum included, is written at cnt. A frame is stored from
+        /// index 0, even after stray bytes or a rejected start code, so the next frame overwrites
+        /// the start of the stored one.
         /// </summary>
         public byte Parser(byte data, ref byte[] DistBuffer)
         {
@@ -54,6 +55,13 @@ namespace Fendefen
                 {
                     return 0;
                 }
+            }
+
+            // While the start code is sought, or was just found, the frame begins at index 0.
+            if (Step == ParserStep.Header && Index_PacketHeader <= INDEX_HEADER_DEVICE)
+            {
+                DistBuffer[INDEX_HEADER_START] = CODE_PACKET_START;
+                cnt = Index_PacketHeader;
             }
 
             DistBuffer[cnt++] = data;

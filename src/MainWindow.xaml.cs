@@ -204,6 +204,7 @@ namespace _2006_ToFLiDAR
 
             pDistortion.initLensDistortionTable();
             pDistortion.initLensTransform(0.02, 160, 60, 0, 0, 0);
+            testGroup1();
         }
 
         private void testGroup1()
@@ -995,6 +996,14 @@ namespace _2006_ToFLiDAR
                                 index = x + (y * RenvitraValue.ImageWidth);
 
                                 distBufferCnt = DATA_INFO.DistBufferFor3D[index];
+                                if (undistMode)
+                                {
+                                    int srcX = (int)Math.Round(undistBuff[index, 0]);
+                                    int srcY = (int)Math.Round(undistBuff[index, 1]);
+                                    bool inImage = srcX >= 0 && srcX < RenvitraValue.ImageWidth && srcY >= 0 && srcY < RenvitraValue.ImageHeight;
+                                    undistImgBuff[y, x] = inImage ? DATA_INFO.DistBufferFor3D[srcX + srcY * RenvitraValue.ImageWidth] : (int)RenvitraValue.INVALID_DATA_3D;
+                                    distBufferCnt = undistImgBuff[y, x];
+                                }
                                 int t = ((int)(distBufferCnt / value) >= brushColorListCopied.Count) ? (brushColorListCopied.Count - 1) : (int)(distBufferCnt / value);
 
 

@@ -762,9 +762,9 @@ namespace _2006_ToFLiDAR
 
         private void PossibleBaudRateButton(object sender, RoutedEventArgs e)
         {
-            var PossibleBaudRate = Convert.ToInt32(RenvitraConversion.ValueFiltering($"{PossibleBaudRateItems.SelectedItem}"));
             if(PossibleBaudRateItems.SelectedIndex > -1)
             {
+                var PossibleBaudRate = Convert.ToInt32(RenvitraConversion.ValueFiltering($"{PossibleBaudRateItems.SelectedItem}"));
                 switch (PossibleBaudRate)
                 {
                     case 57600:
@@ -2344,11 +2344,14 @@ namespace _2006_ToFLiDAR
 
         private void StopDataPacket()
         {
-            Port.DiscardOutBuffer();
-            Port.DiscardInBuffer();
-            Port.BaseStream.Flush();
-            PacketSend(RenvitraCommand.StopData);
-            DataControlInit();
+            if (Port.IsOpen)
+            {
+                Port.DiscardOutBuffer();
+                Port.DiscardInBuffer();
+                Port.BaseStream.Flush();
+                PacketSend(RenvitraCommand.StopData);
+                DataControlInit();
+            }
         }
 
         private void PortClosing()

@@ -827,6 +827,26 @@ namespace _2006_ToFLiDAR
 
         private void EdgeFilterChanged(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                if (String.IsNullOrEmpty(EdgeFilterValue.Text))
+                {
+                    EdgeFilterValue.Text = $"{0}";
+                }
+                else
+                {
+                    EdgeFilterValue.Text = RenvitraConversion.NumCharFiltering(EdgeFilterValue.Text);
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("Error (EdgeFilterChanged) ==> " + ex.Message);
+                if (RenvitraValue.saveErrorCode)
+                {
+                    ErrorLogging(ex);
+                    ReadError();
+                }
+            }
         }
 
         private void EdgeFilterSettingButton(object sender, RoutedEventArgs e)
@@ -1210,6 +1230,7 @@ namespace _2006_ToFLiDAR
                             var LSB = DATA_INFO.distBufferFor3D[i];
                             var MSB = DATA_INFO.distBufferFor3D[i + 1];
                             int tempVal = ((MSB << 8) | (LSB));
+                            DistanBuffer16[newCnt] = (ushort)tempVal;
                             DATA_INFO.DistBufferFor3D[newCnt++] = tempVal;
                         }
                     }
@@ -1297,6 +1318,7 @@ namespace _2006_ToFLiDAR
                     var LSB = DATA_INFO.distBufferFor3D[i];
                     var MSB = DATA_INFO.distBufferFor3D[i + 1];
                     int tempVal = ((MSB << 8) | (LSB));
+                    DistanBuffer16[newCnt] = (ushort)tempVal;
                     DATA_INFO.DistBufferFor3D[newCnt++] = tempVal;
                 }
             }
@@ -1784,13 +1806,13 @@ namespace _2006_ToFLiDAR
             {
                 PayLoadChange.IsChecked = false;
                 payLoadClicked = false;
-                RenvitraCommand.SendData3D[5] = 0x00;
+                RenvitraCommand.SendData3D[6] = 0x00;
             }
             else
             {
                 PayLoadChange.IsChecked = true;
                 payLoadClicked = true;
-                RenvitraCommand.SendData3D[5] = 0x0E;        // 0b00001110 = 14
+                RenvitraCommand.SendData3D[6] = 0x0E;        // 0b00001110 = 14
             }
             ChecksumCalc(RenvitraCommand.SendData3D);
         }
@@ -2412,7 +2434,7 @@ namespace _2006_ToFLiDAR
             {
                 AngleCustomisation.IsChecked = false;
                 angleCustomisationCheck = false;
-                DeviceModelItems.SelectedIndex = DeviceModelItems.SelectedIndex;
+                DeviceModelChanged(DeviceModelItems, null);
             }
             else
             {

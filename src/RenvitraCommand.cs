@@ -32,7 +32,7 @@ namespace _2006_ToFLiDAR
         public static readonly byte[] FrequencyPacket = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 2, 0, 15, 0, 0 };
         public static readonly byte[] SensitivityPacket = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 2, 0, 17, 0, 0 };
         public static readonly byte[] SetBaudRate = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 2, 0, 18, 0, 0 };
-        public static readonly byte[] Debug = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 2, 0, 0xD0, 0, 0xA };
+        public static readonly byte[] Debug = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 2, 0, 0xD0, 0, 0xD2 };
         public static readonly byte[] SetFilter = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 2, 0, 0x13, 0, 0 };
         public static readonly byte[] SetEdgeFilter = { NORMAL_MODE, PRODUCT_CODE, DEFAULT_ID, 3, 0, 0x14, 0, 0, 0 };
     }

@@ -46,6 +46,7 @@ namespace _2006_ToFLiDAR
                 CM = (int)CMDMode.Idle;
                 PCL = 0;
             }
+            PayloadCounter = 0;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace _2006_ToFLiDAR
         [Fact]
         public void CommandFramesEndInTheXorOfLengthAndPayload()
         {
-            foreach (byte[] frame in new[] { RenvitraCommand.DeviceInfo, RenvitraCommand.SendData2D, RenvitraCommand.SendData3D, RenvitraCommand.DualMode, RenvitraCommand.StopData })
+            foreach (byte[] frame in new[] { RenvitraCommand.DeviceInfo, RenvitraCommand.SendData2D, RenvitraCommand.SendData3D, RenvitraCommand.DualMode, RenvitraCommand.StopData, RenvitraCommand.Debug })
             {
                 byte checksum = 0;
                 for (int i = 3; i < frame.Length - 1; i++)
@@ -36,6 +36,18 @@ namespace _2006_ToFLiDAR
                 RenvitraPacket.Parser(buffer, frame[i]);
             }
             Assert.Equal(0, RenvitraPacket.Parser(buffer, 0x11));
+
+            // A length-0 frame is accepted while the DATA_INFO sizes are 0, then abandoned; the
+            // version frame right after it is still read whole.
+            foreach (byte b in new byte[] { 0x5A, 0x77, 0xFF, 0, 0, 0 })
+            {
+                RenvitraPacket.Parser(buffer, b);
+            }
+            for (int i = 0; i < frame.Length - 1; i++)
+            {
+                Assert.Equal(0, RenvitraPacket.Parser(buffer, frame[i]));
+            }
+            Assert.Equal(1, RenvitraPacket.Parser(buffer, frame[frame.Length - 1]));
         }
 
         [Fact]

@@ -762,7 +762,7 @@ namespace _2006_ToFLiDAR
 
         private void PossibleBaudRateButton(object sender, RoutedEventArgs e)
         {
-            if(PossibleBaudRateItems.SelectedIndex > -1)
+            if(Port.IsOpen && PossibleBaudRateItems.SelectedIndex > -1)
             {
                 var PossibleBaudRate = Convert.ToInt32(RenvitraConversion.ValueFiltering($"{PossibleBaudRateItems.SelectedItem}"));
                 switch (PossibleBaudRate)
@@ -1049,6 +1049,7 @@ namespace _2006_ToFLiDAR
 
 
                         Image3DCanvas.Source = RenvitraConversion.BitmapToImageSource(bmp);
+                        bmp.Dispose();
 
                         string tempInfo = currentTime + ",";
 
@@ -1593,8 +1594,7 @@ namespace _2006_ToFLiDAR
                         StopDataPacket();
                         Port.Close();
                     }
-                    DataReceiver();
-                    break;
+                    continue;
                 }
             }
         }
@@ -1902,7 +1902,7 @@ namespace _2006_ToFLiDAR
         {
             try
             {
-                if(DisplayModeItems.SelectedIndex == 0)
+                if(DisplayModeItems.SelectedIndex <= 0)
                 {
                     System.Windows.MessageBox.Show("It is only eligible to control a pulse duration in either 3D or Dual mode.");
                 }

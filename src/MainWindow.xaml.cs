@@ -204,12 +204,12 @@ namespace _2006_ToFLiDAR
 
             pDistortion.initLensDistortionTable();
             pDistortion.initLensTransform(0.02, 160, 60, 0, 0, 0);
-            testGroup1();
+            UndistortMapSetUp();
         }
 
-        private void testGroup1()
+        private void UndistortMapSetUp()
         {
-            double ru, gu;
+            double xu, yu;
             double x, y, xd, yd;
             double r_u2, r_u4;
             double radial_term;
@@ -226,18 +226,16 @@ namespace _2006_ToFLiDAR
 
                     radial_term = (1.0) + RenvitraUndistValue.k1 * r_u2 + RenvitraUndistValue.k2 * r_u4;
 
-                    ru = radial_term * xd;
-                    gu = radial_term * yd;
+                    xu = radial_term * xd;
+                    yu = radial_term * yd;
 
-                    double newX = ru * RenvitraUndistValue.fx + RenvitraUndistValue.cx;
-                    double newY = gu * RenvitraUndistValue.fy + RenvitraUndistValue.cy;
+                    double newX = xu * RenvitraUndistValue.fx + RenvitraUndistValue.cx;
+                    double newY = yu * RenvitraUndistValue.fy + RenvitraUndistValue.cy;
 
                     undistBuff[(int)x + ((int)y) * RenvitraValue.ImageWidth, 0] = newX;
                     undistBuff[(int)x + ((int)y) * RenvitraValue.ImageWidth, 1] = newY;
                 }
             }
-            double sinRad = Math.Sin(Math.PI / 180.0);
-            double cosRad = Math.Cos(Math.PI / 180.0);
         }
 
         // INITIALIZATION
@@ -2283,7 +2281,7 @@ namespace _2006_ToFLiDAR
 
         private System.Windows.Shapes.Path DrawingArc(double Size, double LeftX, double LeftY, double RightX, double RightY)
         {
-            var Test111 = new ArcSegment()
+            var arcSegment = new ArcSegment()
             {
                 Point = new Point(RightX, RightY),
                 Size = new System.Windows.Size(Size, Size),
@@ -2294,7 +2292,7 @@ namespace _2006_ToFLiDAR
             };
 
             var seg = new PathSegmentCollection();
-            seg.Add(Test111);
+            seg.Add(arcSegment);
 
             var pathFigure = new PathFigure();
             pathFigure.StartPoint = new Point(LeftX, LeftY);

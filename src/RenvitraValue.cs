@@ -157,14 +157,14 @@ namespace _2006_ToFLiDAR
         /// Static initializers run in textual order, so fx, fy, cx and cy are already set here.
         /// Moving this field above them would fill the matrix with zeros.
         /// </summary>
-        public static readonly double[,] input1 = new double[,]{{fx, 0, cx},
-                                                                {0, fy, cy},
-                                                                {0, 0, 1}};
+        public static readonly double[,] CameraMatrix = new double[,]{{fx, 0, cx},
+                                                                      {0, fy, cy},
+                                                                      {0, 0, 1}};
 
         /// <summary>
         /// The coefficients are listed as k1, k2, p1, p2, k3 rather than in declaration order, so
         /// k3 sits at index 4.
         /// </summary>
-        public static readonly double[] input2 = {k1, k2, p1, p2, k3};
+        public static readonly double[] DistortionCoefficients = {k1, k2, p1, p2, k3};
     }
 }

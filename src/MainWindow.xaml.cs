@@ -224,7 +224,7 @@ namespace _2006_ToFLiDAR
                     r_u2 = xd * xd + yd * yd;
                     r_u4 = r_u2 * r_u2;
 
-                    radial_term = (1.0) + RenvitraUndistValue.k1 * r_u2 + RenvitraUndistValue.k2 * r_u4;
+                    radial_term = 1.0 + RenvitraUndistValue.k1 * r_u2 + RenvitraUndistValue.k2 * r_u4;
 
                     xu = radial_term * xd;
                     yu = radial_term * yd;
@@ -1244,7 +1244,7 @@ namespace _2006_ToFLiDAR
                     var angle_centerV = Math.Atan((height_half / RenvitraValue.FOCAL_LENGTH_3D)) * (RenvitraValue.HalfAngle / Math.PI);
 
                     var differenceA_H = angle_H_half / angle_centerH;
-                    var differenceA_V = (double)RenvitraValue.VERTICAL_ANGLE_3D / 2 / angle_centerV; 
+                    var differenceA_V = RenvitraValue.VERTICAL_ANGLE_3D / 2 / angle_centerV; 
 
                     brushColorListCopied = new ObservableCollection<System.Drawing.Color>(brushColorList);
 
@@ -1330,7 +1330,7 @@ namespace _2006_ToFLiDAR
             var angle_centerH = Math.Atan((width_half / RenvitraValue.FOCAL_LENGTH_3D)) * (RenvitraValue.HalfAngle / Math.PI);
             var angle_centerV = Math.Atan((height_half / RenvitraValue.FOCAL_LENGTH_3D)) * (RenvitraValue.HalfAngle / Math.PI);
             var differenceA_H = angle_H_half / angle_centerH;
-            var differenceA_V = (double)RenvitraValue.VERTICAL_ANGLE_3D / 2 / angle_centerV; 
+            var differenceA_V = RenvitraValue.VERTICAL_ANGLE_3D / 2 / angle_centerV; 
 
             brushColorListCopied = new ObservableCollection<System.Drawing.Color>(brushColorList);
 
@@ -1434,7 +1434,7 @@ namespace _2006_ToFLiDAR
                 info3D_marginT = ImageMouseLeftDownPoint.Y;
 
                 ImageDistanceValue.Height = info3D_textHeight;
-                ImageDistanceValue.Text = $"{(double)DATA_INFO.DistBufferFor3D[info3D_index]} mm";
+                ImageDistanceValue.Text = $"{DATA_INFO.DistBufferFor3D[info3D_index]} mm";
                 if((ImageMouseLeftDownPoint.Y + info3D_textHeight) > Image3DCanvas.Height)
                 {
                     info3D_marginT = Image3DCanvas.Height - info3D_textHeight;
@@ -1689,7 +1689,7 @@ namespace _2006_ToFLiDAR
                 case HEADER_2D: // 2D
                     if (!buffer_setup_2d)
                     {
-                        DATA_INFO.DATABUFFER_SIZE_2D = Convert.ToInt32(buf[DATA_INFO.DATA_MSB] << 8 | buf[DATA_INFO.DATA_LSB]);
+                        DATA_INFO.DATABUFFER_SIZE_2D = buf[DATA_INFO.DATA_MSB] << 8 | buf[DATA_INFO.DATA_LSB];
                         DATA_INFO.DATASET_LENGTH_2D = (int)(DATA_INFO.DATABUFFER_SIZE_2D / 2.0);
                         DATA_INFO.DATABUFFER_SIZE_2D += RenvitraPacket.PAYLOAD_INDEX;
                         Trace.WriteLine($"[2D] DATA BUFFER SET-UP COMPLETED >> {DATA_INFO.DATABUFFER_SIZE_2D}, {DATA_INFO.DATASET_LENGTH_2D}");
@@ -1704,7 +1704,7 @@ namespace _2006_ToFLiDAR
                 case HEADER_3D: // 3D
                     if (!buffer_setup_3d)
                     {
-                        DATA_INFO.DATABUFFER_SIZE_3D = Convert.ToInt32(buf[DATA_INFO.DATA_MSB] << 8 | buf[DATA_INFO.DATA_LSB]);
+                        DATA_INFO.DATABUFFER_SIZE_3D = buf[DATA_INFO.DATA_MSB] << 8 | buf[DATA_INFO.DATA_LSB];
                         DATA_INFO.DATASET_LENGTH_3D = (int)(DATA_INFO.DATABUFFER_SIZE_3D * (2.0 / 3.0));
                         DATA_INFO.DATABUFFER_SIZE_3D += RenvitraPacket.PAYLOAD_INDEX;
                         Trace.WriteLine($"[3D] DATA BUFFER SET-UP COMPLETED >> {DATA_INFO.DATABUFFER_SIZE_3D}, {DATA_INFO.DATASET_LENGTH_3D}");

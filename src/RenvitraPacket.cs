@@ -36,7 +36,7 @@ namespace _2006_ToFLiDAR
         /// </summary>
         private static void Init_Packet(byte data)
         {
-            if (data == (byte)RenvitraCommand.NORMAL_MODE)
+            if (data == RenvitraCommand.NORMAL_MODE)
             {
                 CM = (int)CMDMode.NormalMode;
                 PCL = 1;
@@ -80,18 +80,18 @@ namespace _2006_ToFLiDAR
             switch (PCL)
             {
                 case 0:
-                    if (data == (byte)RenvitraCommand.NORMAL_MODE)
+                    if (data == RenvitraCommand.NORMAL_MODE)
                     {
-                        CmdBuff[(int)Packet_Index.POS_HEADER] = (byte)RenvitraCommand.NORMAL_MODE;
+                        CmdBuff[(int)Packet_Index.POS_HEADER] = RenvitraCommand.NORMAL_MODE;
                         CM = (int)CMDMode.NormalMode;
                         PCL = 1;
                     }
                     break;
 
                 case 1:
-                    if (data == (byte)RenvitraCommand.PRODUCT_CODE && CM == (int)CMDMode.NormalMode)
+                    if (data == RenvitraCommand.PRODUCT_CODE && CM == (int)CMDMode.NormalMode)
                     {
-                        CmdBuff[(int)Packet_Index.POS_DEVICE] = (byte)RenvitraCommand.PRODUCT_CODE;
+                        CmdBuff[(int)Packet_Index.POS_DEVICE] = RenvitraCommand.PRODUCT_CODE;
                         PCL = 2;
                     }
                     else

@@ -43,8 +43,8 @@ namespace _2006_ToFLiDAR
         public static readonly double HalfAngle = 180f;
         public static readonly double CompleteAngle = 360f;
         
-        public readonly static int FREQUENCY_MIN_VALUE = (int)0;
-        public readonly static int FREQUENCY_MAX_VALUE = (int)15;
+        public readonly static int FREQUENCY_MIN_VALUE = 0;
+        public readonly static int FREQUENCY_MAX_VALUE = 15;
         public readonly static int SENSITIVITY_MIN_VALUE = 10;
         public readonly static int SENSITIVITY_MAX_VALUE = 250;
         public readonly static int INTEGRATION_MIN_VALUE = 0;

@@ -129,7 +129,7 @@ namespace Fendefen
                     Payload_Length_MSB = data;
                     // The MSB goes first, so LSB 0x2C with MSB 0x01 gives 0x012C, 300 payload
                     // bytes.
-                    Payload_Length = (ushort)ByteToUInt16(Payload_Length_MSB, Payload_Length_LSB);
+                    Payload_Length = ByteToUInt16(Payload_Length_MSB, Payload_Length_LSB);
                     Step = ParserStep.Payload;
                     Index_PacketHeader = 0;
                      calcCheckSum(data);

@@ -203,7 +203,7 @@ namespace _2006_ToFLiDAR
             DataReceiverThread.Start();
 
             pDistortion.initLensDistortionTable();
-            pDistortion.initLensTransform(0.02, 160, 60, 0, 0, 0);
+            pDistortion.initLensTransform(0.02, RenvitraValue.ImageWidth, RenvitraValue.ImageHeight, 0, 0, 0);
             UndistortMapSetUp();
         }
 
@@ -1058,11 +1058,11 @@ namespace _2006_ToFLiDAR
                                 Directory.CreateDirectory(System.IO.Path.Combine(logPath, "3D"));
                             }
 
-                            for (int r = 0; r < 60; r++)
+                            for (int r = 0; r < RenvitraValue.ImageHeight; r++)
                             {
-                                for (int c = 0; c < 160; c++)
+                                for (int c = 0; c < RenvitraValue.ImageWidth; c++)
                                 {
-                                    tempInfo += (DATA_INFO.DistBufferFor3D[c + r * 160].ToString() + ", ");
+                                    tempInfo += (DATA_INFO.DistBufferFor3D[c + r * RenvitraValue.ImageWidth].ToString() + ", ");
                                 }
                                 tempInfo += "\n";
                             }
@@ -1253,7 +1253,7 @@ namespace _2006_ToFLiDAR
                         gl.Begin(OpenGL.GL_POINTS);
                         gl.Enable(OpenGL.GL_POINT_SMOOTH);
                         
-                        MappingPointCloud(ref gl, ref DistanBuffer16, 160, 60, 80, 30, 180);
+                        MappingPointCloud(ref gl, ref DistanBuffer16, RenvitraValue.ImageWidth, RenvitraValue.ImageHeight, 80, 30, 180);
                         gl.End();
                     }
 
@@ -1338,7 +1338,7 @@ namespace _2006_ToFLiDAR
             {
                 gl.Begin(OpenGL.GL_POINTS);
                 gl.Enable(OpenGL.GL_POINT_SMOOTH);
-                MappingPointCloud(ref gl, ref DistanBuffer16, 160, 60, 80, 30, 180);
+                MappingPointCloud(ref gl, ref DistanBuffer16, RenvitraValue.ImageWidth, RenvitraValue.ImageHeight, 80, 30, 180);
 
                 gl.End();
             }
